@@ -139,7 +139,7 @@ namespace uhttpsharp
                 while (true)
                 {
                     var client = await listener.AcceptTcpClientAsync();
-                    var serving = Task.Run(() => Serve(client));
+                    _ = Task.Run(() => Serve(client));
                 }
             });
         }
