@@ -146,7 +146,7 @@ namespace uhttpsharp
 
         Task Run(IHttpContext context, int index)
         {
-            return index < handlers.Count ? handlers[index].Handle(context, () => Run(context, index + 1)) : Task.FromResult(0);
+            return index < handlers.Count ? handlers[index].Handle(context, () => Run(context, index + 1)) : Task.Factory.GetCompleted();
         }
 
         async Task Serve(TcpClient client)
