@@ -37,11 +37,12 @@ public class SignServerTests
         return new X509Certificate2(pfx, "test");
     }
 
-    static string Send(string path, string data, string host = null)
+    static string Send(string path, string data, string host = null, string origin = null)
     {
         var request = (HttpWebRequest)WebRequest.Create("https://127.0.0.1:" + Program.EbankServerPortHttps + path);
         request.Method = "POST";
         request.Host = host ?? request.Host;
+        request.Headers["Origin"] = origin;
         using (var writer = new StreamWriter(request.GetRequestStream()))
         {
             writer.Write("data=" + Uri.EscapeDataString(data));
@@ -65,7 +66,7 @@ public class SignServerTests
     [InlineData("GetSignedXml", true)]
     public void SignsWithTheStoreCertificate(string command, bool withKeyInfo)
     {
-        string answer = Send("/sign", command + "\n" + Signer.Thumbprint + "\n" + Xml);
+        string answer = Send("/sign", command + "\n" + Signer.Thumbprint + "\n" + Xml, origin: "https://ebank.example");
 
         var document = new XmlDocument { PreserveWhitespace = true };
         document.LoadXml(command == "GetSignedXml" ? answer : Xml);
@@ -86,6 +87,12 @@ public class SignServerTests
     public void RefusesAnotherHost()
     {
         Assert.Equal("ERROR: XML Signature error - invalid request host", Send("/sign", "GetSignedXml\n" + Signer.Thumbprint + "\n" + Xml, "ebank.example"));
+    }
+
+    [Fact]
+    public void RefusesAnotherOrigin()
+    {
+        Assert.Equal("ERROR: XML Signature error - invalid request origin", Send("/sign", "GetSignedXml\n" + Signer.Thumbprint + "\n" + Xml, origin: "https://other.example"));
     }
 
     [Fact]

@@ -43,6 +43,13 @@ namespace uhttpsharpdemo.Handlers
                     throw new WebException("XML Signature error - invalid request host");
                 }
 
+                // A browser names the page that posts in Origin: only the e-banking site may have its XML signed
+                string originHeader=null;
+                context.Request.Headers.TryGetByName("Origin", out originHeader);
+                if( !string.IsNullOrEmpty(originHeader) && originHeader != "https://ebank.example") {
+                    throw new WebException("XML Signature error - invalid request origin");
+                }
+
 
                 var rawReq = context.Request.Post.Parsed.ElementAt(0).Value;
                 // Use JScript unescape on .NET side
