@@ -16,7 +16,7 @@ namespace JalraRix
         private static string sInstallerPath=null;
         private static string sTargetPath=null;
         private static string sLng="EN";
-        public static void ConfiugreComponent(string[] args) 
+        public static void ConfigureComponent(string[] args) 
         {
             bool ieShortcut=false;
             if (args.Length>1) {

@@ -18,7 +18,7 @@ namespace JalraRix
         {
             if (args.Length > 0 && args[0] == "configure")
             {
-                Configuration.ConfiugreComponent(args);
+                Configuration.ConfigureComponent(args);
                 return;
             }
             frmSign = new frmSign();
