@@ -28,7 +28,7 @@ namespace JalraRix
             AppendLog("Debug: " + message, ex);
         }
 
-        public void ShowBaloonNotification(string title, string text, int timeout)
+        public void ShowBalloonNotification(string title, string text, int timeout)
         {
             OnWindowThread(() => notifyIcon.ShowBalloonTip(timeout, title, text, ToolTipIcon.Info));
         }

@@ -80,7 +80,7 @@ namespace uhttpsharpdemo.Handlers
                 if (!Program.frmSign.paymentSignStart)
                 {
                     Program.frmSign.paymentSignStart = true;
-                    Program.frmSign.ShowBaloonNotification("Инфо", "Започна потпишувањето на документи", 2000);
+                    Program.frmSign.ShowBalloonNotification("Инфо", "Започна потпишувањето на документи", 2000);
                 }
                 Program.frmSign.AppendLog("Документот е успешно потпишан", null);
 
