@@ -217,7 +217,7 @@ namespace JalraRix
             shortcut.SetIconLocation(iconLocation, 0);
             shortcut.SetWorkingDirectory(iePath);
 
-            ((IPersistFile)(object)shortcut).Save(linkPath, false);
+            ((IPersistFile)shortcut).Save(linkPath, false);
         }
 
     }
